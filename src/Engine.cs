@@ -35,6 +35,8 @@ namespace EldeFen
         public const string CrosshairSetupFile = "CrosshairLorvitorSetup.exe";
         public const string SetupId = "setup";
         public const string SetupFile = "LorvitorSetup.exe";
+        /// <summary>Öffentlicher Ed25519-Schlüssel, mit dem jede Freigabezeile signiert ist (Schlüsselpaar des Ersatz-Servers in stubs/).</summary>
+        public const string AppSigningKeyHex = "099134e8e5f99642f65b45b687ea549e73818c0ed1fa70e6c862f2ddaeefd786";
 
         public static readonly AppDef Tunewise = new AppDef
         {

@@ -34,6 +34,7 @@ namespace EldeFen
             // anything.
             if (o.Shots != null)
             {
+                Directory.CreateDirectory(o.Shots);
                 using (var dlg = new UninstallDialog(app))
                 {
                     dlg.ShotTo = Path.Combine(o.Shots, "noxsetup_uninstall_" + app.Id + ".png");
