@@ -396,7 +396,14 @@ namespace EldeFen
         // ---------- Helfer ----------
         public static bool WaitForPid(int pid, int ms)
         {
-            try { using (Process p = Process.GetProcessById(pid)) return p.WaitForExit(ms); }
+            try
+            {
+                // Unter Mono kehrt WaitForExit bei fremden Prozessen sofort zurück: in kurzen Schritten nachsehen.
+                using (Process p = Process.GetProcessById(pid))
+                    for (int limit = Environment.TickCount + ms; !p.WaitForExit(200); System.Threading.Thread.Sleep(200))
+                        if (Environment.TickCount > limit) return false;
+                return true;
+            }
             catch (ArgumentException) { return true; }   // war schon weg
             catch { return false; }
         }

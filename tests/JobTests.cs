@@ -46,7 +46,8 @@ namespace EldeFen.Tests
             Assert.Equal(0, AlteDex(server.Url, "--auto --select tunewise --no-launch"));
             server.AddApp(Apps.Tunewise, "1.10.0");
 
-            Assert.Equal(0, AlteDex(server.Url, "--update tunewise --auto --no-launch"));
+            using (Process app = Process.Start("sleep", "2"))   // die App, die auf ihr Update wartet
+                Assert.Equal(0, AlteDex(server.Url, "--update tunewise --wait-pid " + app.Id + " --auto --no-launch"));
 
             Assert.Equal("1.10.0", Engine.InstalledVersion(Apps.Tunewise));
             Assert.Equal("Tunewise 1.10.0", File.ReadAllText(Engine.AppExe(Apps.Tunewise)));
