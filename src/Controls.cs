@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -50,7 +51,7 @@ namespace EldeFen
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            int w = (int)(Width * System.Math.Max(0, System.Math.Min(1, value)));
+            int w = (int)(Width * Math.Max(0, Math.Min(1, value)));
             using (var b = new SolidBrush(Theme.AccentH)) e.Graphics.FillRectangle(b, 0, 0, w, Height);
         }
     }
