@@ -43,7 +43,7 @@ namespace EldeFen.Tests
         }
 
         [Theory]
-        [InlineData("sig", "00", "Freigabe nicht korrekt signiert – gesperrt")]
+        [InlineData("sig", null, "Freigabe nicht korrekt signiert – gesperrt")]
         [InlineData("url", "/dl/tunewise/1.2.0/Other.zip", "Freigabe nicht korrekt signiert – gesperrt")]
         [InlineData("version", "1.2", "Freigabe nicht korrekt signiert – gesperrt")]
         [InlineData(null, null, "noch nicht verfügbar")]
@@ -53,7 +53,11 @@ namespace EldeFen.Tests
             var rows = (Dictionary<string, object>)apps["apps"];
             var row = (Dictionary<string, object>)rows["tunewise"];
             if (field == null) rows.Remove("tunewise");
-            else if (field == "sig") row["sig"] = value + ((string)row["sig"]).Substring(2);
+            else if (field == "sig")   // erstes Zeichen sicher ändern
+            {
+                string sig = (string)row["sig"];
+                row["sig"] = (sig[0] == '0' ? "1" : "0") + sig.Substring(1);
+            }
             else if (field == "url") row["url"] = server.Url + value;
             else row[field] = value;
 
