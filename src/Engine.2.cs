@@ -238,7 +238,7 @@ namespace EldeFen
                     {
                         long total = resp.ContentLength > 0 ? resp.ContentLength : r.Size;
                         byte[] buf = new byte[65536];
-                        long done = 0; int red, last = 0;
+                        long done = 0; int red, last = Environment.TickCount - 101;   // erster Block sofort, auch bei negativem Zähler
                         while ((red = src.Read(buf, 0, buf.Length)) > 0)
                         {
                             if (rep.Cancelled()) throw new OperationCanceledException();

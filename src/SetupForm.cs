@@ -647,7 +647,7 @@ namespace EldeFen
             // so it does not run elevated, and no result is awaited.
             if (Engine.IsAdmin() && Engine.TestRoot == null)
             {
-                Process.Start("explorer.exe", "\"" + setup + "\"");
+                using (Process.Start("explorer.exe", "\"" + setup + "\"")) { }
                 rep.Progress(CrosshairId, 1, "Crosshair-Lorvitor-Setup geöffnet – bitte dort fertig installieren.", "");
                 lock (installedNow) installedNow[CrosshairId] = "";
                 return;
