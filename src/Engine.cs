@@ -168,7 +168,7 @@ namespace EldeFen
             {
                 string url = Updater.ManifestUrl.TrimEnd('/') + "/v1/apps";
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-                req.UserAgent = "AlteDex/" + SelfVersion();
+                req.UserAgent = UserAgent + "/" + SelfVersion();
                 req.Timeout = 15000;
                 string text;
                 using (WebResponse resp = req.GetResponse())
@@ -225,7 +225,7 @@ namespace EldeFen
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             TryDelete(tmp);
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(r.Url);
-            req.UserAgent = "AlteDex/" + SelfVersion();
+            req.UserAgent = UserAgent + "/" + SelfVersion();
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
             try
