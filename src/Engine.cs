@@ -248,7 +248,7 @@ namespace EldeFen
                             if (Environment.TickCount - last > 100)
                             {
                                 last = Environment.TickCount;
-                                rep.Progress(r.Id == "crosshair-setup" ? "crosshair" : r.Id,
+                                rep.Progress(r.Id == Apps.CrosshairSetupId ? "crosshair" : r.Id,
                                     total > 0 ? 0.85 * done / total : 0,
                                     "Lade " + label + " " + r.Version + " …",
                                     (done / 1048576.0).ToString("0.0") + " von " + (total / 1048576.0).ToString("0.0") + " MB");
@@ -317,7 +317,7 @@ namespace EldeFen
             string staged = installed + ".new";
             if (newer)
             {
-                rep.Progress("setup", -1, "Aktualisiere AlteDex auf " + server.Version + " …", "");
+                rep.Progress(Apps.SetupId, -1, "Aktualisiere AlteDex auf " + server.Version + " …", "");
                 Download(server, staged, rep, "AlteDex");
             }
             else

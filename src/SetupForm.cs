@@ -302,7 +302,7 @@ namespace EldeFen
                 string wer; Release r;
                 // Crosshair itself has no checked release; only its setup ("crosshair-setup") is
                 // validated, plus the wizard's own "setup".
-                foreach (string id in new[] { Apps.Tunewise.Id, Apps.Uninstaller.Id, "setup", "crosshair-setup" })
+                foreach (string id in new[] { Apps.Tunewise.Id, Apps.Uninstaller.Id, Apps.SetupId, Apps.CrosshairSetupId })
                 {
                     r = Engine.ValidRelease(apps, id, out wer);
                     if (r != null) rel[id] = r; else errs[id] = wer;
@@ -356,9 +356,9 @@ namespace EldeFen
                 string installed = Engine.CrosshairInstalledVersion();
                 // An installed crosshair updates itself, so its card is never offered again.
                 if (installed.Length > 0) card.SetState(false, false, "installiert ✓ " + installed + "\naktualisiert sich selbst", Theme.Green);
-                else if (releases.ContainsKey("crosshair-setup"))
+                else if (releases.ContainsKey(Apps.CrosshairSetupId))
                     card.SetState(true, true, "Version " + (crosshairLatest.Length > 0 ? crosshairLatest : "neueste") + "\neigenes Setup, ca. 50 MB", Theme.Muted);
-                else card.SetState(false, false, errs.ContainsKey("crosshair-setup") ? errs["crosshair-setup"] : "noch nicht verfügbar", Theme.Dim);
+                else card.SetState(false, false, errs.ContainsKey(Apps.CrosshairSetupId) ? errs[Apps.CrosshairSetupId] : "noch nicht verfügbar", Theme.Dim);
                 return;
             }
             string v = Engine.InstalledVersion(a);
@@ -561,12 +561,12 @@ namespace EldeFen
                     if (a == null) { rep.Error("", err); Finished(false); return; }
                     Release r;
                     string wer;
-                    r = Engine.ValidRelease(a, "setup", out wer); if (r != null) lock (releases) releases["setup"] = r;
-                    r = Engine.ValidRelease(a, "crosshair-setup", out wer); if (r != null) lock (releases) releases["crosshair-setup"] = r;
+                    r = Engine.ValidRelease(a, Apps.SetupId, out wer); if (r != null) lock (releases) releases[Apps.SetupId] = r;
+                    r = Engine.ValidRelease(a, Apps.CrosshairSetupId, out wer); if (r != null) lock (releases) releases[Apps.CrosshairSetupId] = r;
                     server = a;
                 }
 
-                Release self = releases.ContainsKey("setup") ? releases["setup"] : null;
+                Release self = releases.ContainsKey(Apps.SetupId) ? releases[Apps.SetupId] : null;
                 // The wizard updates itself first only when managed apps are involved, self-update
                 // is allowed and the server has a newer setup.
                 if (managed.Count > 0 && !opts.NoSelfUpdate && self != null &&
@@ -634,9 +634,9 @@ namespace EldeFen
 
         void InstallCrosshair(Report rep)
         {
-            Release r = releases.ContainsKey("crosshair-setup") ? releases["crosshair-setup"] : null;
+            Release r = releases.ContainsKey(Apps.CrosshairSetupId) ? releases[Apps.CrosshairSetupId] : null;
             if (r == null) { rep.Error(CrosshairId, "Das Crosshair-Lorvitor-Setup ist auf dem Server nicht freigeschaltet."); return; }
-            string setup = Path.Combine(Engine.DownloadsDir(), "CrosshairLorvitorSetup.exe");
+            string setup = Path.Combine(Engine.DownloadsDir(), Apps.CrosshairSetupFile);
             try
             {
                 Engine.Download(r, setup, rep, "Crosshair Lorvitor Setup");
