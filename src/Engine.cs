@@ -238,13 +238,13 @@ namespace EldeFen
                     {
                         long total = resp.ContentLength > 0 ? resp.ContentLength : r.Size;
                         byte[] buf = new byte[65536];
-                        long done = 0; int red, last = Environment.TickCount - 101;   // erster Block sofort, auch bei negativem Zähler
-                        while ((red = src.Read(buf, 0, buf.Length)) > 0)
+                        long done = 0; int read, last = Environment.TickCount - 101;   // erster Block sofort, auch bei negativem Zähler
+                        while ((read = src.Read(buf, 0, buf.Length)) > 0)
                         {
                             if (rep.Cancelled()) throw new OperationCanceledException();
-                            f.Write(buf, 0, red);
-                            sha.TransformBlock(buf, 0, red, null, 0);
-                            done += red;
+                            f.Write(buf, 0, read);
+                            sha.TransformBlock(buf, 0, read, null, 0);
+                            done += read;
                             if (Environment.TickCount - last > 100)
                             {
                                 last = Environment.TickCount;
@@ -309,9 +309,9 @@ namespace EldeFen
             Directory.CreateDirectory(Root);
             string installed = InstalledSetup, me = Assembly.GetExecutingAssembly().Location;
             string have = FileVersion(installed);
-            string plan = SelfVersion();
-            bool newer = server != null && Compare(server.Version, plan) > 0;
-            string target = newer ? server.Version : plan;
+            string own = SelfVersion();
+            bool newer = server != null && Compare(server.Version, own) > 0;
+            string target = newer ? server.Version : own;
             if (have.Length > 0 && Compare(have, target) >= 0) return;   // installierte Kopie ist aktuell
 
             string staged = installed + ".new";

@@ -299,13 +299,13 @@ namespace EldeFen
             string cross = "";
             if (apps != null)
             {
-                string wer; Release r;
+                string reason; Release r;
                 // Crosshair itself has no checked release; only its setup ("crosshair-setup") is
                 // validated, plus the wizard's own "setup".
                 foreach (string id in new[] { Apps.Tunewise.Id, Apps.Uninstaller.Id, Apps.SetupId, Apps.CrosshairSetupId })
                 {
-                    r = Engine.ValidRelease(apps, id, out wer);
-                    if (r != null) rel[id] = r; else errs[id] = wer;
+                    r = Engine.ValidRelease(apps, id, out reason);
+                    if (r != null) rel[id] = r; else errs[id] = reason;
                 }
                 // A missing or non-object crosshair entry gives null, and Engine.Str then supplies
                 // the version, possibly empty.
@@ -560,9 +560,9 @@ namespace EldeFen
                     Dictionary<string, object> a = Engine.FetchApps(out err);
                     if (a == null) { rep.Error("", err); Finished(false); return; }
                     Release r;
-                    string wer;
-                    r = Engine.ValidRelease(a, Apps.SetupId, out wer); if (r != null) lock (releases) releases[Apps.SetupId] = r;
-                    r = Engine.ValidRelease(a, Apps.CrosshairSetupId, out wer); if (r != null) lock (releases) releases[Apps.CrosshairSetupId] = r;
+                    string reason;
+                    r = Engine.ValidRelease(a, Apps.SetupId, out reason); if (r != null) lock (releases) releases[Apps.SetupId] = r;
+                    r = Engine.ValidRelease(a, Apps.CrosshairSetupId, out reason); if (r != null) lock (releases) releases[Apps.CrosshairSetupId] = r;
                     server = a;
                 }
 
