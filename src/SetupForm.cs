@@ -159,8 +159,7 @@ namespace EldeFen
         Label MakeLabel(string text, float size, FontStyle style, Color color)
         {
             // UseMnemonic is off so an ampersand in a name or message shows as written.
-            Label l = new Label { UseMnemonic = false, Text = text, Font = new Font("Segoe UI", size, style), ForeColor = color, BackColor = Color.Transparent, AutoSize = false };
-            return l;
+            return new Label { UseMnemonic = false, Text = text, Font = new Font("Segoe UI", size, style), ForeColor = color, BackColor = Color.Transparent, AutoSize = false };
         }
         Label AddText(Panel p, string text, int y, int height, Color color, float size)
         {

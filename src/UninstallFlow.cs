@@ -142,13 +142,13 @@ namespace EldeFen
                 data.SetBounds(Theme.S(24), Theme.S(top), w - Theme.S(48), Theme.S(40)); Controls.Add(data); top += 48;
             }
 
-            var bCancel = new LorvitorButton("Abbrechen", false); bCancel.Location = new System.Drawing.Point(w - Theme.S(296), Theme.S(top + 8));
+            var bCancel = new LorvitorButton("Abbrechen", false); bCancel.Location = new Point(w - Theme.S(296), Theme.S(top + 8));
             bCancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
-            var bRemove = new LorvitorButton("Entfernen", true); bRemove.Location = new System.Drawing.Point(w - Theme.S(154), Theme.S(top + 8));
+            var bRemove = new LorvitorButton("Entfernen", true); bRemove.Location = new Point(w - Theme.S(154), Theme.S(top + 8));
             bRemove.Click += delegate { DialogResult = DialogResult.OK; Close(); };
             Controls.Add(bCancel); Controls.Add(bRemove);
 
-            ClientSize = new System.Drawing.Size(w, Theme.S(top + 66));
+            ClientSize = new Size(w, Theme.S(top + 66));
             Shown += delegate
             {
                 if (shotTo == null) return;
