@@ -642,7 +642,7 @@ namespace EldeFen
             }
             catch (Exception e) { rep.Error(CrosshairId, e.Message); return; }
 
-            // With admin rights and no test root the setup is opened through explorer, presumably
+            // With admin rights and no test root the setup is opened through explorer,
             // so it does not run elevated, and no result is awaited.
             if (Engine.IsAdmin() && Engine.TestRoot == null)
             {
